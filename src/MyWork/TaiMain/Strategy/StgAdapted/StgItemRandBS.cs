@@ -1,0 +1,7 @@
+namespace calbeTia
+{
+    public class StgItemRandBS : StgItemBase
+    {
+
+    }
+}

@@ -1,0 +1,68 @@
+using Google.Api.Gax;
+using Google.Cloud.PubSub.V1;
+using Grpc.Core;
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace calbeTia
+{
+    public class ClsChannel
+    {
+        public async Task Listen()
+        {
+            // Pull messages from server,
+            // and process them.
+            // get the bytes from Data byte[]
+            string workerId = Global.auth.workerId;
+            string subid = "clientQ-worker-" + workerId;
+            SubscriptionName? subscriptionName = null;
+            Global.AddInfo("Wait to listen channel " + subid);
+            try
+            {
+                SubscriberServiceApiClient subscriberService = await SubscriberServiceApiClient.CreateAsync();
+                TopicName topicName = TopicName.FromProjectTopic("galroza-server", "clientQ");
+                subscriptionName = new SubscriptionName("galroza-server", subid);
+                await subscriberService.CreateSubscriptionAsync(subscriptionName, topicName, pushConfig: null, ackDeadlineSeconds: 10);
+            }
+            catch (Grpc.Core.RpcException ex)
+            {
+                Global.AddInfo($"Subscription {subid} existed. Exception: {ex.StatusCode}");
+                Global.AddInfo($"*** WARNING: overwrite the existed Subscription {subid}. ***");
+            }
+            SubscriberClient subscriber = await SubscriberClient.CreateAsync(subscriptionName);
+            Global.AddInfo("Listen to " + subid);
+            Global.subscriptionId = subid;
+            // SubscriberClient runs your message handle function on multiple
+            // threads to maximize throughput.
+            Task startTask = subscriber.StartAsync(
+                (PubsubMessage message, CancellationToken cancel) =>
+                {
+                    string text = System.Text.Encoding.UTF8.GetString(message.Data.ToArray());
+                    Global.monitor.RunCommand(text).Wait();
+                    return Task.FromResult(SubscriberClient.Reply.Ack);
+                });
+        }
+
+        internal async Task RemoveSubscription()
+        {
+            try
+            {
+                string? subId = Global.subscriptionId;
+                String projectId = "galroza-server";
+                if (!string.IsNullOrEmpty(subId))
+                {
+                    Global.AddInfo("Wait to remove channel " + subId);
+                    SubscriberServiceApiClient subscriberService = SubscriberServiceApiClient.Create();
+                    SubscriptionName subscriptionName = new SubscriptionName(projectId, subId);
+                    await subscriberService.DeleteSubscriptionAsync(subscriptionName);
+                }
+            }
+            catch (Exception ex)
+            {
+                Global.AddInfo("Exception: " + ex.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace calbeTia
+{
+    public class ClsOrder
+    {
+        public String coin; // TradeCoin
+        public String basecoin;
+        public decimal qty;
+        public decimal price;
+        public String orderId;
+    }
+}

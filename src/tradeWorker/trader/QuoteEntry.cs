@@ -1,0 +1,11 @@
+using System;
+
+namespace calbeTia
+{
+    public class QuoteEntry
+    {
+        public DateTime timestamp;
+        public string symbol;
+        public decimal price;
+    }
+}
