@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.IO;
 
+using Google.Api.Gax;
 using Google.Cloud.PubSub.V1;
 
 using Newtonsoft.Json;
@@ -37,6 +38,7 @@ namespace calbeTia
                         await Global.agent.DoKeepAlive();
                         DisplayMemoryUsage();
                     }
+                    await SendAlive();
                     await Task.Delay(3003);
                 }
             }
@@ -44,6 +46,7 @@ namespace calbeTia
             {
                 while (true)
                 {
+                    await SendAlive();
                     await Task.Delay(3003);
                 }
             }
@@ -62,7 +65,7 @@ namespace calbeTia
             TopicName topicName = TopicName.FromProjectTopic(projectId, topicId);
 
             if (_publisher == null)
-                _publisher = await PublisherClient.CreateAsync(topicName);
+                _publisher = await new PublisherClientBuilder { TopicName = topicName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
 
             await _publisher.PublishAsync(msg);
         }

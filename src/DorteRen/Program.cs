@@ -57,6 +57,8 @@ namespace calbeTia
         {
             Global.agent.DoLogout().Wait();
             Global.monitor.SendStatus("notify", "stop").Wait();
+            if (!Global.KEEP_CHANNEL)
+                Global.channel.RemoveSubscription().Wait();
             Global.AddInfo("Stop Worker.");
 
             var t = DelayExit(code);

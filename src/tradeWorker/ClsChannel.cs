@@ -21,7 +21,7 @@ namespace calbeTia
             Global.AddInfo("Wait to listen channel " + subid);
             try
             {
-                SubscriberServiceApiClient subscriberService = await SubscriberServiceApiClient.CreateAsync();
+                SubscriberServiceApiClient subscriberService = await new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
                 TopicName topicName = TopicName.FromProjectTopic("galroza-server", "clientQ");
                 subscriptionName = new SubscriptionName("galroza-server", subid);
                 await subscriberService.CreateSubscriptionAsync(subscriptionName, topicName, pushConfig: null, ackDeadlineSeconds: 10);
@@ -31,7 +31,7 @@ namespace calbeTia
                 Global.AddInfo($"Subscription {subid} existed. Exception: {ex.StatusCode}");
                 Global.AddInfo($"*** WARNING: overwrite the existed Subscription {subid}. ***");
             }
-            SubscriberClient subscriber = await SubscriberClient.CreateAsync(subscriptionName);
+            SubscriberClient subscriber = await new SubscriberClientBuilder { SubscriptionName = subscriptionName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             Global.AddInfo("Listen to " + subid);
             Global.subscriptionId = subid;
             // SubscriberClient runs your message handle function on multiple
@@ -54,7 +54,7 @@ namespace calbeTia
                 if (!string.IsNullOrEmpty(subId))
                 {
                     Global.AddInfo("Wait to remove channel " + subId);
-                    SubscriberServiceApiClient subscriberService = SubscriberServiceApiClient.Create();
+                    SubscriberServiceApiClient subscriberService = new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
                     SubscriptionName subscriptionName = new SubscriptionName(projectId, subId);
                     await subscriberService.DeleteSubscriptionAsync(subscriptionName);
                 }

@@ -282,7 +282,7 @@ namespace calbeTia
                     AddServerInfo($"Register {ins}.");
                     _wsApi.SendCommand(FtxWebSockerRequestGenerator.GetSubscribeRequest("trades", ins));
                 };
-                await _wsApi.Connect(tickerHandler, orderHandler, null);
+                await _wsApi.Connect(tickerHandler, orderHandler, defaultHandler);
                 wait = 0;
                 while (!_connected && wait < 30)
                 {
