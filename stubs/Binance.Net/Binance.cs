@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -96,7 +95,7 @@ namespace Binance.Net.Clients
             }
             lock (_sockets)
                 _sockets.Add(ws);
-            _ = Task.Run(() => Receive(ws, onMessage));
+            _ = Task.Run(() => Stubs.WebSocketText.Receive(ws, msg => Dispatch(msg, onMessage)));
             return new CallResult(null);
         }
 
@@ -116,35 +115,16 @@ namespace Binance.Net.Clients
         }
 
         // {"e":"aggTrade","s":"BTCUSDT","p":"0.001","q":"100","T":123456785,...}
-        private static async Task Receive(ClientWebSocket ws, Action<DataEvent<BinanceStreamAggregatedTrade>> onMessage)
+        private static void Dispatch(string msg, Action<DataEvent<BinanceStreamAggregatedTrade>> onMessage)
         {
-            byte[] buffer = new byte[65536];
-            try
+            using JsonDocument json = JsonDocument.Parse(msg);
+            JsonElement e = json.RootElement;
+            onMessage(new DataEvent<BinanceStreamAggregatedTrade>(new BinanceStreamAggregatedTrade
             {
-                while (ws.State == WebSocketState.Open)
-                {
-                    StringBuilder sb = new StringBuilder();
-                    WebSocketReceiveResult r;
-                    do
-                    {
-                        r = await ws.ReceiveAsync(buffer, CancellationToken.None);
-                        sb.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
-                    } while (!r.EndOfMessage);
-                    if (r.MessageType == WebSocketMessageType.Close)
-                        break;
-                    using JsonDocument json = JsonDocument.Parse(sb.ToString());
-                    JsonElement e = json.RootElement;
-                    onMessage(new DataEvent<BinanceStreamAggregatedTrade>(new BinanceStreamAggregatedTrade
-                    {
-                        Symbol = e.GetProperty("s").GetString(),
-                        Price = decimal.Parse(e.GetProperty("p").GetString(), CultureInfo.InvariantCulture),
-                        TradeTime = DateTimeOffset.FromUnixTimeMilliseconds(e.GetProperty("T").GetInt64()).UtcDateTime
-                    }));
-                }
-            }
-            catch (WebSocketException)
-            {
-            }
+                Symbol = e.GetProperty("s").GetString(),
+                Price = decimal.Parse(e.GetProperty("p").GetString(), CultureInfo.InvariantCulture),
+                TradeTime = DateTimeOffset.FromUnixTimeMilliseconds(e.GetProperty("T").GetInt64()).UtcDateTime
+            }));
         }
     }
 }

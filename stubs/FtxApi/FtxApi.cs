@@ -186,7 +186,7 @@ namespace FtxApi
             await ws.ConnectAsync(new Uri(_url), CancellationToken.None);
             _ws = ws;
             OnWebSocketConnect?.Invoke();
-            _ = Task.Run(() => Receive(ws, tickerHandler, orderHandler, defaultHandler));
+            _ = Task.Run(() => Stubs.WebSocketText.Receive(ws, msg => Dispatch(msg, tickerHandler, orderHandler, defaultHandler)));
         }
 
         public void SendCommand(string command)
@@ -203,30 +203,6 @@ namespace FtxApi
             _ws = null;
             if (ws != null && ws.State == WebSocketState.Open)
                 await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-        }
-
-        private static async Task Receive(ClientWebSocket ws, Action<FtxTicker> tickerHandler, Action<FtxOrderEvt> orderHandler, Action<string> defaultHandler)
-        {
-            byte[] buffer = new byte[65536];
-            try
-            {
-                while (ws.State == WebSocketState.Open)
-                {
-                    StringBuilder sb = new StringBuilder();
-                    WebSocketReceiveResult r;
-                    do
-                    {
-                        r = await ws.ReceiveAsync(buffer, CancellationToken.None);
-                        sb.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
-                    } while (!r.EndOfMessage);
-                    if (r.MessageType == WebSocketMessageType.Close)
-                        break;
-                    Dispatch(sb.ToString(), tickerHandler, orderHandler, defaultHandler);
-                }
-            }
-            catch (WebSocketException)
-            {
-            }
         }
 
         private static void Dispatch(string msg, Action<FtxTicker> tickerHandler, Action<FtxOrderEvt> orderHandler, Action<string> defaultHandler)
