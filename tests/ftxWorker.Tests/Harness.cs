@@ -26,6 +26,7 @@ namespace calbeTia.Tests
         // A copy of run/ (log4net.xml and the sample Firestore documents) to start a worker in.
         public static string NewRunFolder()
         {
+            _ = Standins.Exchange;
             string folder = Directory.CreateTempSubdirectory("ftxWorker-").FullName;
             string run = Path.Combine(Root, "run");
             foreach (string file in Directory.GetFiles(run, "*", SearchOption.AllDirectories))
@@ -153,7 +154,6 @@ namespace calbeTia.Tests
 
         public WorkerFixture()
         {
-            _ = Standins.Exchange;
             Directory.SetCurrentDirectory(Paths.NewRunFolder());
             Console.SetOut(Output);
             Global.auth.SetIds("7", "test");

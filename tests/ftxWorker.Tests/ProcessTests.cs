@@ -12,13 +12,8 @@ namespace calbeTia.Tests
     // Paths that end in Program.ProgramExit or Global.Error exit the process: the built worker runs as a child.
     public class ProcessTests
     {
-        public ProcessTests()
-        {
-            _ = Standins.Exchange;
-        }
-
         // A run folder whose StgPool/<id> is the sample's StgPool/1, with one change to the sample account.
-        private static string Folder(string id, string account = null, string changed = null)
+        internal static string Folder(string id, string account = null, string changed = null)
         {
             string folder = Paths.NewRunFolder();
             string docs = Path.Combine(folder, "Firestore/galroza-server/");
@@ -61,17 +56,7 @@ namespace calbeTia.Tests
         }
 
         [Fact]
-        public async Task Login_FailingFiveTimes_StopsWorker()
-        {
-            string folder = Folder("4", "\"Broker\": \"ftx\"", "\"Broker\": \"ftx_binance\"");
-            using Proc worker = new Proc("ftxWorker", "4 server4", folder, "BINANCE_URL", $"ws://localhost:{Standins.FreePort()}");
-            Assert.Equal(255, await worker.WaitExit(150));
-            Assert.Contains("Retry login for 5th time.", worker.Out.Since());
-            Assert.Contains("Failed to login for 5 times. Exit it.", worker.Out.Since());
-        }
-
-        [Fact]
-        public async Task ReadyWorker_StoresStartTime_ThenStopCommandStopsIt()
+        public async Task ReadyWorker_StoresStartTime_KeepsAlive_ThenStopCommandStopsIt()
         {
             string folder = Paths.NewRunFolder();
             int mark = Standins.PubSub.Out.Mark;
@@ -82,6 +67,9 @@ namespace calbeTia.Tests
             JObject doc = JObject.Parse(File.ReadAllText(Path.Combine(folder, "Firestore/galroza-server/StgPool/1.json")));
             Assert.StartsWith(DateTime.Now.ToString("yyyy/MM/dd"), (string)doc["stg"]["啟動時間"]);
             Assert.Equal("BDS", (string)doc["stg"]["策略"]);
+            // after 60 s without a send, running again; the FTX ping is answered
+            await worker.Out.WaitFor("Send notify.", 0, 80);
+            Assert.Contains("pong", worker.Out.Since());
 
             mark = Standins.PubSub.Out.Mark;
             Standins.PubSub.Type("stop worker-1");
@@ -106,6 +94,19 @@ namespace calbeTia.Tests
             await worker.WaitExit();
             Assert.Contains("Ctrl-C is pressed.", worker.Out.Since());
             Assert.Contains("Stop Worker.", worker.Out.Since());
+        }
+    }
+
+    public class LoginRetryTests
+    {
+        [Fact]
+        public async Task Login_FailingFiveTimes_StopsWorker()
+        {
+            string folder = ProcessTests.Folder("4", "\"ftx\"", "\"ftx_binance\"");
+            using Proc worker = new Proc("ftxWorker", "4 server4", folder, "BINANCE_URL", $"ws://localhost:{Standins.FreePort()}");
+            Assert.Equal(255, await worker.WaitExit(150));
+            Assert.Contains("Retry login for 5th time.", worker.Out.Since());
+            Assert.Contains("Failed to login for 5 times. Exit it.", worker.Out.Since());
         }
     }
 }

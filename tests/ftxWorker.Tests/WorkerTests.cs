@@ -176,16 +176,13 @@ namespace calbeTia.Tests
         }
 
         [Fact]
-        public async Task KeepAlive_PingPong_ReconnectAfterSilence_DailyRestart()
+        public async Task Timer_ReconnectsAfterSilence_RestartsDaily()
         {
             await _w.Load("\"報價間隔\":1");
             await Global.agent.DoLogin(Global.account);
             try
             {
                 int mark = _w.Output.Mark;
-                await Global.agent.DoKeepAlive();
-                await _w.Output.WaitFor("pong", mark);
-
                 int server = Standins.PubSub.Out.Mark;
                 for (int i = 0; i < 20; i++)
                     await Global.agent.IncTimeout();
