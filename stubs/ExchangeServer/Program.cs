@@ -93,13 +93,13 @@ class Exchange
     public object Balances()
     {
         lock (_lock)
-            return new[] { new { coin = "USD", total = _usd, free = _usd } };
+            return new[] { new { coin = "USD", total = _usd } };
     }
 
     public object Positions()
     {
         lock (_lock)
-            return _positions.Select(p => new { future = p.Key, side = p.Value < 0 ? "sell" : "buy", size = Math.Abs(p.Value), netSize = p.Value }).ToList();
+            return _positions.Select(p => new { future = p.Key, side = p.Value < 0 ? "sell" : "buy", size = Math.Abs(p.Value) }).ToList();
     }
 
     public IResult PlaceOrder(JsonNode body)

@@ -48,7 +48,6 @@ namespace FtxApi
     {
         public string coin { get; set; }
         public decimal total { get; set; }
-        public decimal free { get; set; }
     }
 
     public class FtxPosition
@@ -56,18 +55,11 @@ namespace FtxApi
         public string future { get; set; }
         public string side { get; set; }
         public decimal size { get; set; }
-        public decimal netSize { get; set; }
     }
 
     public class FtxOrder
     {
         public long id { get; set; }
-        public string market { get; set; }
-        public string side { get; set; }
-        public string type { get; set; }
-        public decimal? price { get; set; }
-        public decimal size { get; set; }
-        public string status { get; set; }
     }
 
     public class FtxOrderEvt
