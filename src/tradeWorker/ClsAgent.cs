@@ -53,10 +53,10 @@ namespace calbeTia
             if (_localTimer == null)
             {
                 Global.AddInfo("Start watching timer.");
-                _localTimer = new object();
+                object timer = _localTimer = new object();
 
                 try {
-                    while (_localTimer != null)
+                    while (_localTimer == timer)
                     {
                         await Task.Delay(5000);
                         await DoTimerTick();

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.WebSockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Google.Api.Gax;
 using Google.Cloud.PubSub.V1;
@@ -107,6 +110,37 @@ namespace calbeTia.Tests
             Assert.Equal(255, await worker.WaitExit(150));
             Assert.Contains("Retry login for 5th time.", worker.Out.Since());
             Assert.Contains("Failed to login for 5 times. Exit it.", worker.Out.Since());
+        }
+    }
+
+    public class RegisterTests
+    {
+        // An FTX websocket that never confirms a subscription: it reads what the worker sends and answers only its close.
+        private static async Task Silent(HttpListener listener)
+        {
+            while (listener.IsListening)
+            {
+                WebSocket ws = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+                _ = Task.Run(async () =>
+                {
+                    while ((await ws.ReceiveAsync(new byte[4096], CancellationToken.None)).MessageType != WebSocketMessageType.Close) { }
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                });
+            }
+        }
+
+        [Fact]
+        public async Task Login_SubscriptionNeverConfirmed_FailsAndIsRetried()
+        {
+            int port = Standins.FreePort();
+            using HttpListener listener = new HttpListener();
+            listener.Prefixes.Add($"http://localhost:{port}/");
+            listener.Start();
+            _ = Silent(listener);
+            using Proc worker = new Proc("ftxWorker", "6 server6", ProcessTests.Folder("6"), "FTX_URL", $"http://localhost:{port}");
+            await worker.Out.WaitFor("LOGIN failed. Exception: failed to register BTC-PERP.", 0, 150);
+            Assert.Contains("Retry to register BTC-PERP, retry=30", worker.Out.Since());
+            Assert.DoesNotContain("LOGIN successfully.", worker.Out.Since());
         }
     }
 }

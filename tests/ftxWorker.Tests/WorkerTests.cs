@@ -154,8 +154,9 @@ namespace calbeTia.Tests
             {
                 await Standins.Trade("ETH", 2000);
                 int ex = Standins.Exchange.Out.Mark;
-                await stg.ExecQuote(WorkerFixture.Quote(2000, DateTime.Today.AddHours(10)));
-                await stg.ExecQuote(WorkerFixture.Quote(2020, DateTime.Today.AddHours(10.5)));
+                // each quote is handled to its end before DoQuote returns, orders included
+                stg.DoQuote(WorkerFixture.Quote(2000, DateTime.Today.AddHours(10)));
+                stg.DoQuote(WorkerFixture.Quote(2020, DateTime.Today.AddHours(10.5)));
                 Assert.Equal(3, Regex.Matches(Standins.Exchange.Out.Since(ex), "ETH-PERP buy 0.1 market").Count);
                 Assert.Equal(3, Assert.Single(stg.listTrade).OrderId.Split(',').Length);
 
@@ -165,8 +166,11 @@ namespace calbeTia.Tests
                 await stg.StopStgItem(sti, DateTime.Now);
                 await Standins.Exchange.Out.WaitFor("cancel " + id, ex);
 
+                // a failed cancel reaches the caller, and the order id is kept
                 int mark = _w.Output.Mark;
-                await Global.agent.DoCancelOrder("ETH-PERP", id);
+                sti.orderId = long.Parse(id);
+                await Assert.ThrowsAsync<Exception>(() => stg.StopStgItem(sti, DateTime.Now));
+                Assert.Equal(long.Parse(id), sti.orderId);
                 Assert.Contains("DoCancelOrder exception: Order already closed", _w.Output.Since(mark));
             }
             finally
@@ -197,6 +201,15 @@ namespace calbeTia.Tests
                 text = await _w.Output.WaitFor("LOGIN successfully.", mark);
                 Assert.Contains("RESTART and login again...", text);
                 Assert.Contains("策略 BDS:", text);
+
+                // the timer loops of the two logins before have ended: only one counts the silence
+                await Task.Delay(5200);
+                await Standins.Trade("ETH", 2000);
+                await Task.Delay(10500);
+                mark = _w.Output.Mark;
+                for (int i = 0; i < 15; i++)
+                    await Global.agent.IncTimeout();
+                Assert.DoesNotContain("Over 100 seconds", _w.Output.Since(mark));
             }
             finally
             {

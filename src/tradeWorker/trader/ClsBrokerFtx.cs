@@ -304,7 +304,7 @@ namespace calbeTia
             }
             else
             {
-                AddServerInfo($"failed to register {ins}.");
+                throw new Exception($"failed to register {ins}.");
             }
         }
 
@@ -478,6 +478,7 @@ namespace calbeTia
             {
                 String errmsg = "DoCancelOrder exception: " + ex.Message;
                 AddServerInfo(errmsg);
+                throw;
             }
         }
     }

@@ -420,7 +420,14 @@ namespace calbeTia
 
             qe.price /= 1.00000000m;
             Global.AddInfo($"({qe.timestamp:yyyy/MM/dd HH:mm:ss}) {qe.symbol}={qe.price}");
-            ExecQuote(qe);
+            try
+            {
+                ExecQuote(qe).Wait();
+            }
+            catch (Exception ex)
+            {
+                Global.AddInfo("ExecQuote exception: " + ex.Message);
+            }
         }
         public static void AddStgInfo(StgItemBase sti, string msg)
         {
