@@ -26,8 +26,8 @@ namespace calbeTia
             Global.systemReady = true;
             await Global.workStrategy.StoreTime();
             await SendRunning();
-            bool binance = Global.account.Broker == "ftx";
-            if (binance)
+            bool brokerFtx = Global.account.Broker == "ftx";
+            if (brokerFtx)
             {
                 int _cntKeepAlive = 0;
 
@@ -36,7 +36,7 @@ namespace calbeTia
                     _cntKeepAlive = (_cntKeepAlive + 1) % 14;
                     if (_cntKeepAlive == 0) {
                         await Global.agent.DoKeepAlive();
-                        DisplayMemoryUsage();
+                        CollectGarbage();
                     }
                     await SendAlive();
                     await Task.Delay(3003);
@@ -52,7 +52,7 @@ namespace calbeTia
             }
         }
 
-        private void DisplayMemoryUsage()
+        private void CollectGarbage()
         {
             GC.Collect();
         }

@@ -17,7 +17,7 @@ namespace calbeTia
         [Browsable(false), JsonIgnore]
         public decimal LatestQuotePrice = 0;
         private int _lastTick = -1;
-        private int _lastRequird = -1;
+        private int _lastRequired = -1;
         [Browsable(false), JsonIgnore] public List<int> requiredTicks { get; }
         [Browsable(false), JsonIgnore] public decimal requiredOffset { get; set; }
         public string 版本 { get; set; }
@@ -130,7 +130,7 @@ namespace calbeTia
         public virtual void Start()
         {
             _lastTick = -1;
-            _lastRequird = -1;
+            _lastRequired = -1;
             Global.restartTime = new TimeSpan(重啟時間 / 100, 重啟時間 % 100, 010);
             DisplayParams();
         }
@@ -190,10 +190,10 @@ namespace calbeTia
 
         public async Task DoFtxOrder(ClsTradeRecord tr)
         {
-            await DoBinanceMarketOrder(tr);
+            await DoMarketOrder(tr);
         }
 
-        public async Task DoBinanceMarketOrder(ClsTradeRecord tr)
+        public async Task DoMarketOrder(ClsTradeRecord tr)
         {
             decimal total = tr.口數 * Global.unitSize - tr.部分成交量;
             decimal perOrder = 每次下單口數 * Global.unitSize;
@@ -411,9 +411,9 @@ namespace calbeTia
             int tick = (time * 60 + qe.timestamp.Second - 報價偏移 - beginTime * 60) / 報價間隔;
             DateTime xt = qe.timestamp - TimeSpan.FromSeconds((double)requiredOffset);
             int dtime = xt.Hour * 60 + xt.Minute;
-            if (requiredTicks.Contains(dtime) && _lastRequird != dtime)
+            if (requiredTicks.Contains(dtime) && _lastRequired != dtime)
             {
-                _lastRequird = dtime;
+                _lastRequired = dtime;
             }
             else if (_lastTick == tick) return;
             _lastTick = tick;
