@@ -59,10 +59,7 @@ namespace calbeTia
 
         public async Task SendString(string msg)
         {
-            string projectId = "your-project-id";
-            string topicId = "serverQ";
-
-            TopicName topicName = TopicName.FromProjectTopic(projectId, topicId);
+            TopicName topicName = TopicName.FromProjectTopic(Global.projectId, Global.topicServer);
 
             if (_publisher == null)
                 _publisher = await new PublisherClientBuilder { TopicName = topicName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();

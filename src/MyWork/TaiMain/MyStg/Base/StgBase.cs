@@ -296,8 +296,7 @@ namespace calbeTia
         {
             int keepDays = Math.Max(7, Global.setting.keepDays);
             DateTime limit = DateTime.Now.AddDays(-keepDays);
-            string name = GetType().Name.Substring(3);
-            Type tp = Type.GetType("calbeTia.StgItem" + name);
+            Type tp = Type.GetType("calbeTia.StgItem" + 策略);
             listStgItem.Clear();
             foreach (Dictionary<string, object> item in items)
             {
@@ -403,7 +402,7 @@ namespace calbeTia
         {
             LatestQuotePrice = qe.price;
             if (!Global.systemReady) return;
-            if (Server == "MANUAL_QUOTE") return;
+            if (Server == Global.manualQuote) return;
             int beginTime = (開始時間 / 100) * 60 + 開始時間 % 100;
             int endTime = (結束時間 / 100) * 60 + 結束時間 % 100;
             int time = qe.timestamp.Hour * 60 + qe.timestamp.Minute;

@@ -130,7 +130,7 @@ namespace calbeTia
             sti.filled = 0;
             ClsOrder order = new ClsOrder();
             order.coin = 交易貨幣;
-            order.basecoin = string.IsNullOrEmpty(Global.account.BaseCoin) ? "USDT" : Global.account.BaseCoin;
+            order.basecoin = 基礎貨幣;
             order.price = sti.直接停利價;
             order.qty = -sti.部位 * sti.下單數 * Global.unitSize;
             string oid = await Global.agent.DoLimitOrder(order);
