@@ -75,8 +75,7 @@ namespace calbeTia
         // From millisecond to DateTime
         internal static DateTime TimestampToDateTime(long timestamp)
         {
-            DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).DateTime;
-            return dt;
+            return DateTimeOffset.FromUnixTimeMilliseconds(timestamp).DateTime;
         }
 
         public static decimal PctOrPt(decimal price, string ratio_or_point)

@@ -61,7 +61,7 @@ namespace calbeTia
                 Global.channel.RemoveSubscription().Wait();
             Global.AddInfo("Stop Worker.");
 
-            var t = DelayExit(code);
+            _ = DelayExit(code);
         }
 
         public static async Task DelayExit(int code)

@@ -94,8 +94,7 @@ namespace calbeTia
                     if (!_duringRestart)
                     {
                         _duringRestart = true;
-                        String msg = "RESTART and login again...";
-                        Global.AddInfo(msg);
+                        Global.AddInfo("RESTART and login again...");
                         await DoLogout();
                         await Task.Delay(2000);
                         Global.workStrategy.Start();
@@ -173,8 +172,7 @@ namespace calbeTia
             if (symbol.Substring(n-4) != Global.account.BaseCoin)
                 return false;
 
-            string s = symbol.Substring(0, n-4);
-            return IsTradeCoin(s);
+            return IsTradeCoin(symbol.Substring(0, n-4));
         }
     }
 }

@@ -36,7 +36,7 @@ namespace calbeTia
             Global.subscriptionId = subid;
             // SubscriberClient runs your message handle function on multiple
             // threads to maximize throughput.
-            Task startTask = subscriber.StartAsync(
+            _ = subscriber.StartAsync(
                 (PubsubMessage message, CancellationToken cancel) =>
                 {
                     string text = System.Text.Encoding.UTF8.GetString(message.Data.ToArray());

@@ -51,8 +51,7 @@ namespace calbeTia
                 if (_retried > 0)
                 {
                     double waitSec = new Random().NextDouble() * 5 + 15;
-                    String msg = "Wait " + waitSec.ToString("0.000") + " seconds to retry login again.";
-                    AddServerInfo(msg);
+                    AddServerInfo("Wait " + waitSec.ToString("0.000") + " seconds to retry login again.");
                     await Task.Delay((int)(1000 * waitSec));
                 }
                 succ = await DoLoginKern();
@@ -80,8 +79,7 @@ namespace calbeTia
                         xtimes = $"{_retried+1}th"; // 第幾次
                         break;
                 }
-                String msg = "Retry login for " + xtimes + " time.";
-                AddServerInfo(msg);
+                AddServerInfo("Retry login for " + xtimes + " time.");
             }
 
             try
@@ -94,8 +92,7 @@ namespace calbeTia
             }
             catch (Exception ex)
             {
-                String msg = "LOGIN failed. Exception: " + ex.Message;
-                AddServerInfo(msg);
+                AddServerInfo("LOGIN failed. Exception: " + ex.Message);
                 return false;
             }
             return true;
@@ -154,8 +151,7 @@ namespace calbeTia
         {
             try
             {
-                var info = await _api.GetBalancesAsync<IEnumerable<FtxBalance>>();
-                return info;
+                return await _api.GetBalancesAsync<IEnumerable<FtxBalance>>();
             }
             catch (Exception ex)
             {
@@ -168,8 +164,7 @@ namespace calbeTia
         {
             try
             {
-                var info = await _api.GetPositionsAsync<IEnumerable<FtxPosition>>();
-                return info;
+                return await _api.GetPositionsAsync<IEnumerable<FtxPosition>>();
             }
             catch (Exception ex)
             {
@@ -383,8 +378,7 @@ namespace calbeTia
         public override async Task<string> DoMarketOrder(ClsOrder order)
         {
             if (order.qty == 0) return "";
-            String coin = order.coin;
-            string symbol = $"{coin}-PERP";
+            string symbol = $"{order.coin}-PERP";
             SideType bs = (0 < order.qty) ? SideType.Buy : SideType.Sell;
             decimal qty = Math.Abs(order.qty);
             try
@@ -428,8 +422,7 @@ namespace calbeTia
         public override async Task<string> DoLimitOrder(ClsOrder order)
         {
             if (order.qty == 0) return "";
-            String coin = order.coin;
-            string symbol = $"{coin}-PERP";
+            string symbol = $"{order.coin}-PERP";
             SideType bs = (0 < order.qty) ? SideType.Buy : SideType.Sell;
             decimal qty = Math.Abs(order.qty);
             try
@@ -472,7 +465,7 @@ namespace calbeTia
         {
             try
             {
-                await (Task<object>) _api.CancelOrderAsync(orderId);
+                await _api.CancelOrderAsync(orderId);
             }
             catch (Exception ex)
             {

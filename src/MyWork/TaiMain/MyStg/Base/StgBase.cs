@@ -77,8 +77,8 @@ namespace calbeTia
             交易貨幣 = "BTC";
             部位管理 = enum部位管理.固定口數;
             固定口數 = 1;
-            資金淨值 = new decimal(1000);
-            槓桿倍數 = new decimal(10);
+            資金淨值 = 1000M;
+            槓桿倍數 = 10M;
             開始時間 = 0;
             結束時間 = 2359;
             重啟時間 = 2335;
@@ -94,8 +94,7 @@ namespace calbeTia
             string st = "calbeTia.Stg" + 策略;
             Type tp = Type.GetType(st);
             Global.Assert(tp != null, "Invalid class name " + st);
-            StgBase stg = Activator.CreateInstance(tp) as StgBase;
-            return stg;
+            return Activator.CreateInstance(tp) as StgBase;
         }
 
         public virtual StgItemBase CreateStgItem(DateTime dt, decimal price)
@@ -131,7 +130,7 @@ namespace calbeTia
         {
             _lastTick = -1;
             _lastRequired = -1;
-            Global.restartTime = new TimeSpan(重啟時間 / 100, 重啟時間 % 100, 010);
+            Global.restartTime = new TimeSpan(重啟時間 / 100, 重啟時間 % 100, 10);
             DisplayParams();
         }
 
