@@ -24,7 +24,7 @@ namespace calbeTia
 
             ClsUtil.LoadDocumentObject(this, umap);
 
-            Dictionary<string,object> umap2 = umap["unitSize"] as Dictionary<string, object>;
+            Dictionary<string,object> umap2 = umap.GetValueOrDefault("unitSize") as Dictionary<string, object>;
             if (umap2 != null)
                 ClsUtil.LoadDocumentObject(unitSize, umap2);
         }

@@ -121,7 +121,7 @@ namespace calbeTia
                 string url = "https://script.google.com/macros/s/" +
                             "YOUR_SCRIPT_ID";
                 url += "/exec?say=";
-                url += $"[worker-{Global.auth.workerId}] {Global.auth.serverId} {info}";
+                url += Uri.EscapeDataString($"[worker-{Global.auth.workerId}] {Global.auth.serverId} {info}");
 
                 using (var client = new HttpClient())
                 {

@@ -92,7 +92,7 @@ namespace calbeTia
             Console.WriteLine("Error: " + cmsg);
 
             if (Log != null)
-                Log.Info(cmsg);
+                Log.Error(cmsg);
 
             Program.ProgramExit(-1);
         }

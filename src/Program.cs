@@ -43,6 +43,8 @@ namespace calbeTia
             catch (Exception ex)
             {
                 Console.WriteLine("Exception: " + ex.Message);
+                ProgramExit(-1);
+                await Task.Delay(System.Threading.Timeout.Infinite);  // DelayExit ends the process
             }
         }
         #endregion

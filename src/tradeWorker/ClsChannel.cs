@@ -26,7 +26,7 @@ namespace calbeTia
                 subscriptionName = new SubscriptionName("galroza-server", subid);
                 await subscriberService.CreateSubscriptionAsync(subscriptionName, topicName, pushConfig: null, ackDeadlineSeconds: 10);
             }
-            catch (Grpc.Core.RpcException ex)
+            catch (Grpc.Core.RpcException ex) when (ex.StatusCode == StatusCode.AlreadyExists)
             {
                 Global.AddInfo($"Subscription {subid} existed. Exception: {ex.StatusCode}");
                 Global.AddInfo($"*** WARNING: overwrite the existed Subscription {subid}. ***");

@@ -118,6 +118,7 @@ namespace calbeTia
                 {
                     maxRetry--;
                     Global.AddInfo($"StoreDb failed (retry={maxRetry}). Exception: {ex.Message}.");
+                    if (maxRetry == 0) throw;
                     await Task.Delay(1000);
                 }
             }

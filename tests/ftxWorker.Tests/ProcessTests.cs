@@ -42,7 +42,7 @@ namespace calbeTia.Tests
             File.Delete(logFile);
             int mark = Standins.PubSub.Out.Mark;
             using Proc worker = new Proc("ftxWorker", "9 server9", Paths.NewRunFolder());
-            await worker.WaitExit();
+            Assert.Equal(255, await worker.WaitExit());
             Assert.Contains("Cannot find stgid 9 in DB StgPool.", worker.Out.Since());
             string log = File.ReadAllText(logFile);
             Assert.Contains("serverId: server9", log);
@@ -53,9 +53,24 @@ namespace calbeTia.Tests
         [Fact]
         public async Task Login_WithoutApiKey_StopsWorker()
         {
-            using Proc worker = new Proc("ftxWorker", "3 server3", Folder("3", "demoKey-0123456789"));
+            string folder = Folder("3", "demoKey-0123456789");
+            // the log keeps errors only: the fatal error is in it
+            File.WriteAllText(Path.Combine(folder, "log4net.xml"), File.ReadAllText(Path.Combine(folder, "log4net.xml")).Replace("INFO", "ERROR"));
+            string logFile = Path.Combine(Path.GetDirectoryName(Paths.Program("ftxWorker")), "Log/calbeTia-3.log");
+            File.Delete(logFile);
+            using Proc worker = new Proc("ftxWorker", "3 server3", folder);
             Assert.Equal(255, await worker.WaitExit());
             Assert.Contains("API Key must be set first.", worker.Out.Since());
+            Assert.Contains("API Key must be set first.", File.ReadAllText(logFile));
+        }
+
+        [Fact]
+        public async Task Listen_PubSubUnreachable_LogsOutAndFails()
+        {
+            using Proc worker = new Proc("ftxWorker", "2 server2", Folder("2"), "PUBSUB_EMULATOR_HOST", $"localhost:{Standins.FreePort()}");
+            Assert.NotEqual(0, await worker.WaitExit(40));
+            Assert.Contains("LOGOUT successfully.", worker.Out.Since());
+            Assert.DoesNotContain("Listen to clientQ-worker-2", worker.Out.Since());
         }
 
         [Fact]

@@ -21,6 +21,10 @@ namespace calbeTia.Tests
         [Fact]
         public async Task LoadWorkerData_ReadsSettingAccountAndStrategy_DropsOldRecords()
         {
+            // unitSize may be left out
+            File.WriteAllText("Firestore/galroza-server/Config/Setting.json", """{"leverage":5}""");
+            await Global.firestore.LoadSettingData();
+            Assert.Equal(5, Global.setting.leverage);
             File.WriteAllText("Firestore/galroza-server/Config/Setting.json", """{"unitSize":{"BTC":0.01,"ETH":0.1,"BNB":1},"leverage":10,"keepDays":3}""");
             string old = DateTime.Now.AddDays(-8).ToString("yyyy/MM/dd HH:mm:ss");
             string kept = DateTime.Now.AddDays(-5).ToString("yyyy/MM/dd HH:mm:ss");  // keepDays is at least 7
@@ -75,6 +79,20 @@ namespace calbeTia.Tests
             Assert.Equal("多進", Assert.Single(again.listTrade).狀態);
             Assert.Equal(798m, again.現金部位);
             Assert.Equal(30, again.報價間隔);
+
+            // a store that fails on every attempt reaches the caller, and no update is sent
+            File.Delete(WorkerFixture.Doc);
+            Directory.CreateDirectory(WorkerFixture.Doc);
+            mark = Standins.PubSub.Out.Mark;
+            try
+            {
+                await Assert.ThrowsAnyAsync<Exception>(() => again.StoreItemsAndTrades());
+                Assert.DoesNotContain("{\"id\":\"7\"", Standins.PubSub.Out.Since(mark));
+            }
+            finally
+            {
+                Directory.Delete(WorkerFixture.Doc);
+            }
         }
 
         [Theory]

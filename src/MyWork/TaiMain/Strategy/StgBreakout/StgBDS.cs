@@ -327,8 +327,8 @@ namespace calbeTia
                 sti.orderId = 0;
                 sti.filled = 0;
 
-                StopStgItem(sti, dt);
-                StoreItemsAndTrades();
+                StopStgItem(sti, dt).Wait();
+                StoreItemsAndTrades().Wait();
             }
         }
     }
